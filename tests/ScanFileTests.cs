@@ -16,7 +16,7 @@ namespace Scan.Tests
     {
         private String dir = Path.Combine(Path.GetTempPath(), "scan-" + Guid.NewGuid().ToString("N"));
 
-        // Everything the four events raise, in the order the scan thread raised it.
+        // What the four events raised during a test.
         private List<String> begun = new List<String>();
         private List<ScanInfoEventArgs> found = new List<ScanInfoEventArgs>();
         private Dictionary<String, Boolean> ended = new Dictionary<String, Boolean>();
