@@ -170,9 +170,17 @@ namespace Scan
                 if(!IsScan)
                     continue;
 
-                // The Name column is used as a regex pattern, so an invalid pattern throws
-                // ArgumentException out of this method.
-                MatchCollection matches = Regex.Matches(fileText, drf["Name"].ToString(), RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                // The Name column is used as a regex pattern; a row whose pattern is not valid is
+                // skipped, as an unchecked row is.
+                MatchCollection matches;
+                try
+                {
+                    matches = Regex.Matches(fileText, drf["Name"].ToString(), RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                }
+                catch (ArgumentException)
+                {
+                    continue;
+                }
                 
                 MREScan.WaitOne();
                 fScanCount += matches.Count;
@@ -232,10 +240,10 @@ namespace Scan
                         {
                             cCount = ScanFileForVicious(fi);
                         }
-                        catch (UnauthorizedAccessException)
+                        catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
                         {
-                            // The finally still runs, so an unreadable file still raises sfe as
-                            // clean.
+                            // The finally still runs, so an unreadable or locked file still raises
+                            // sfe as clean.
                             continue;
                         }
                     }
@@ -271,6 +279,10 @@ namespace Scan
             }
             catch (ThreadAbortException)
             { 
+                Monitor.Enter(alThreads.SyncRoot);
+                alThreads.Remove(Thread.CurrentThread);
+                this.delayTime = GetDelayTime(alThreads.Count);
+                Monitor.Exit(alThreads.SyncRoot);
             }
         }
 
@@ -292,6 +304,8 @@ namespace Scan
                 foreach (string sFile in (StringCollection)Files)
                 {
                     FileInfo fi = new FileInfo(sFile);
+                    if (!fi.Exists)
+                        continue;
                     String fileInfo = String.Format("创建时间：{0} 修改时间：{1} 文件大小：{2}", fi.CreationTime.ToString(), fi.LastWriteTime.ToString(), fi.Length.ToString());
                     sfb(this, new ScanFileBeginEventArgs(fileInfo, fi.FullName));
 
@@ -303,7 +317,7 @@ namespace Scan
                         {
                             cCount = ScanFileForVicious(fi);
                         }
-                        catch (UnauthorizedAccessException)
+                        catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
                         {
                             continue;
                         }
@@ -336,6 +350,10 @@ namespace Scan
             }
             catch (ThreadAbortException)
             { 
+                Monitor.Enter(alThreads.SyncRoot);
+                alThreads.Remove(Thread.CurrentThread);
+                this.delayTime = GetDelayTime(alThreads.Count);
+                Monitor.Exit(alThreads.SyncRoot);
             }
         }
     }

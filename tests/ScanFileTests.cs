@@ -101,18 +101,22 @@ namespace Scan.Tests
         {
             String bad = MakeFile("bad.asp", "<% eval(Request(\"a\")) %> <% EVAL(x) %>");
             String clean = MakeFile("clean.asp", "<p>hello</p>");
+            String locked = MakeFile("locked.asp", "eval(1)");
             MakeFile("other.txt", "eval(1)");
             ScanFile sf = NewScanFile(List("asp"), 10, 0, KeyWords(true, @"eval\(", "eval call"));
 
-            Finish(Start(sf.ScanFileByFilePath, dir));
+            // A file held open with no sharing is passed over, and the thread goes on.
+            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+                Finish(Start(sf.ScanFileByFilePath, dir));
 
-            Assert.Equal(new[] { bad, clean }, begun.OrderBy(n => n));
+            Assert.Equal(new[] { bad, clean, locked }, begun.OrderBy(n => n));
             Assert.Equal(2, found.Count);
             Assert.All(found, f => Assert.Equal(bad, f.ScanFileName));
             Assert.All(found, f => Assert.Equal("eval call", f.ViciousCodeRemarkInfo));
             Assert.True(ended[bad]);
             Assert.False(ended[clean]);
-            Assert.Equal(2, ended.Count);
+            Assert.False(ended[locked]);
+            Assert.Equal(3, ended.Count);
             ScanProcessEndArgs total = Assert.Single(totals);
             Assert.Equal(1, total.ViciousFileCount);
             Assert.Equal(2, total.ViciousItemCount);
@@ -122,13 +126,16 @@ namespace Scan.Tests
         public void ScanFilesScansUnlistedExtensions()
         {
             String txt = MakeFile("note.txt", "system(\"rm\")");
+            String locked = MakeFile("locked.txt", "system(1)");
             ScanFile sf = NewScanFile(List("asp"), 10, 0, KeyWords(true, @"system\(", "system call"));
 
-            Finish(Start(sf.ScanFileByFiles, List(txt)));
+            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+                Finish(Start(sf.ScanFileByFiles, List(locked, txt)));
 
-            Assert.Equal(new[] { txt }, begun);
+            Assert.Equal(new[] { locked, txt }, begun);
             Assert.Equal("system(", Assert.Single(found).viciousMatch.Value);
             Assert.True(ended[txt]);
+            Assert.False(ended[locked]);
             Assert.Equal(1, Assert.Single(totals).ViciousItemCount);
         }
 
@@ -199,7 +206,7 @@ namespace Scan.Tests
             String low = MakeFile("low.asp", "EVAL(" + new String(' ', 1024 - 5));
             String high = MakeFile("high.asp", "eval( unchecked" + new String(' ', 2048 - 15));
             String over = MakeFile("over.asp", "eval(" + new String(' ', 2049 - 5));
-            ScanFile sf = NewScanFile(List("asp"), 2, 1, KeyWords(true, @"eval\(", "eval call", false, "unchecked", "off"));
+            ScanFile sf = NewScanFile(List("asp"), 2, 1, KeyWords(true, @"eval\(", "eval call", false, "unchecked", "off", true, "system(", "not a pattern"));
 
             Finish(Start(sf.ScanFileByFiles, List(under, low, high, over)));
 
