@@ -157,8 +157,7 @@ namespace Scan
                 return fScanCount;
             
 
-            // Code page 0 is the system default ANSI code page.
-            string fileText = File.ReadAllText(fi.FullName, Encoding.GetEncoding(0));
+            string fileText = File.ReadAllText(fi.FullName, Encoding.Default);
 
             // Each WaitOne lets a reset gate pause the scan between rows and between matches.
             MREScan.WaitOne();
